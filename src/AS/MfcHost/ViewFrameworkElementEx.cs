@@ -1,0 +1,215 @@
+namespace AS.MfcHost
+{
+	using System;
+	using System.Security.Permissions;
+	using System.ComponentModel;
+	using System.Runtime.ExceptionServices;
+	using System.Runtime.InteropServices;
+	using System.Windows;
+	using System.Windows.Controls;
+	using System.Windows.Input;
+	using System.Windows.Interop;
+
+	/// <summary>
+	/// Same hosting logic as ViewFrameworkElement, but built on the CUnmanageHelperEx native helper
+	/// and its own set of entry points.
+	/// </summary>
+	public class ViewFrameworkElementEx : HwndHost , IKeyboardInputSink
+	{
+		public static DependencyProperty ZoomProperty = DependencyProperty.Register ( "Zoom" , typeof ( double ) , typeof ( ViewFrameworkElementEx ) , new PropertyMetadata ( 0.0 ) );
+
+		private void DisposeView ()
+		{
+			ReleaseView ();
+		}
+		/// <summary>
+		/// Detaches at most once, then frees the 32-byte helper and nulls the pointer; m_License is
+		/// disposed if one is present.
+		/// </summary>
+		private unsafe void ReleaseView ()
+		{
+			if ( !m_IsViewDetached ) {
+				m_IsViewDetached = true;
+				global::Module1.fqk ( m_CUnmanageHelperEx );
+			}
+			global::Module1.delete ( (void*) m_CUnmanageHelperEx , 32u );
+			this.m_CUnmanageHelperEx = (CUnmanageHelperEx*) ( IntPtr.Zero.ToPointer () );
+			if ( m_License != null ) {
+				m_License.Dispose ();
+			}
+			GC.KeepAlive(this);
+		}
+
+		/// <summary>
+		/// Releases the native view whether disposing or finalizing, and always calls the base
+		/// Dispose afterwards.
+		/// </summary>
+		[HandleProcessCorruptedStateExceptions]
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		{
+			if (A_0 == true)
+			{
+				try
+				{
+					DisposeView();
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+			}
+			else
+			{
+				try
+				{
+					ReleaseView();
+				}
+				finally
+				{
+					base.Dispose(false);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Sets the detached flag before the native call so ReleaseView will not detach the view a
+		/// second time.
+		/// </summary>
+		private unsafe void MainWindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+		{
+			if (!this.m_IsViewDetached)
+			{
+				m_IsViewDetached = true;
+				// The module state is cleared only when the detach call returns true.
+				if (global::Module1.fqk(m_CUnmanageHelperEx))
+				{
+					MfcAppAdapter.ClearMfcAppAdapter(m_MfcAppAdapter.GetModuleState());
+				}
+			}
+			GC.KeepAlive(this);
+		}
+
+		private void OnIdle()
+		{
+			m_MfcAppAdapter.OnIdle(this, null);
+		}
+
+		protected override void DestroyWindowCore ( HandleRef hwnd )
+		{
+		}
+
+		/// <summary>
+		/// The main window is activated only while the native view is attached.
+		/// </summary>
+		protected override unsafe void OnGotFocus ( RoutedEventArgs e )
+		{
+			if ( !m_IsViewDetached ) {
+				global::Module1.fql ( m_CUnmanageHelperEx );
+				Application.Current.MainWindow.Activate ();
+			}
+			base.OnGotFocus ( e );
+			GC.KeepAlive ( this );
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public virtual unsafe bool TranslateAcceleratorW ( ref MSG msg , ModifierKeys modifiers )
+		{
+			var b = global::Module1.fqm ( m_CUnmanageHelperEx , (uint) msg.message , msg.wParam.ToPointer () );
+			GC.KeepAlive ( this );
+			return b;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool OnCmdMsg ( int nID )
+		{
+			return this.m_MfcAppAdapter.OnCmdMsg ( nID );
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool OnUpdateCmdMsg ( int nID , CanExecuteRoutedEventArgs e )
+		{
+			return this.m_MfcAppAdapter.OnUpdateCmdMsg ( nID , new RoutedEventCmdUI ( e ) );
+		}
+
+		public int CreateWndCmd {
+			get {
+				return (int) _CreateWndCmd;
+			}
+			set {
+				_CreateWndCmd = value;
+			}
+		}
+
+		public string SourceDocument {
+			get {
+				return _SourceDocument;
+			}
+			set {
+				_SourceDocument = value;
+			}
+		}
+
+		public int TemplatePosition {
+			get {
+				return (int) _TemplatePosition;
+			}
+			set {
+				_TemplatePosition = value;
+			}
+		}
+
+		public string MfcAssemblyName {
+			get {
+				return _MfcAssemblyName;
+			}
+			set {
+				_MfcAssemblyName = value;
+			}
+		}
+
+		public string MfcRootNamespace {
+			get {
+				return _MfcRootNamespace;
+			}
+			set {
+				_MfcRootNamespace = value;
+			}
+		}
+
+		public double Zoom {
+			get {
+				return (double) ( GetValue ( ZoomProperty ) );
+			}
+			set {
+				SetValue ( ZoomProperty , value );
+			}
+		}
+
+		public bool AutoSize {
+			[return: MarshalAs(UnmanagedType.U1)]
+			get {
+				return _AutoSize;
+			}
+			[param: MarshalAs(UnmanagedType.U1)]
+			set {
+				_AutoSize = value;
+			}
+		}
+
+		private unsafe CUnmanageHelperEx* m_CUnmanageHelperEx;
+		private unsafe AFX_MODULE_STATE* m_MfcModuleState;
+		private MfcAppAdapter m_MfcAppAdapter;
+		private unsafe HWND__* m_hMfcViewWnd;
+		private double m_LastZoom;
+		private bool m_IsRecoveredError;
+		private bool m_IsViewDetached;
+		string _SourceDocument;
+		int		_CreateWndCmd;
+		string	_MfcAssemblyName;
+		string	_MfcRootNamespace;
+		int		_TemplatePosition;
+		bool _AutoSize;
+
+		private License m_License;
+	}
+}
