@@ -94,6 +94,21 @@ namespace AS.MfcHost
 			m_MfcAppAdapter.OnIdle(this, null);
 		}
 
+		/// <summary>
+		/// Creates the view as a plain visible child window, and subscribes the main window's
+		/// closing and the idle work.
+		/// </summary>
+		protected override unsafe HandleRef BuildWindowCore ( HandleRef hwndParent )
+		{
+			m_MfcAppAdapter = MfcAppAdapter.GetMfcAppAdapter ( MfcAssemblyName , MfcRootNamespace );
+			m_MfcModuleState = m_MfcAppAdapter.GetModuleState ();
+			m_CUnmanageHelperEx = global::Module1.CreateUnmanageHelperEx ( m_MfcModuleState , hwndParent.Handle , TemplatePosition , SourceDocument , CreateWndCmd , 0x40000000 | 0x10000000 ); // WS_CHILD | WS_VISIBLE
+			m_hMfcViewWnd = m_CUnmanageHelperEx->m_Helper.m_hView;
+			Application.Current.MainWindow.Closing += MainWindowClosing;
+			ComponentDispatcher.ThreadIdle += ( sender , e ) => OnIdle ();
+			return new HandleRef ( this , (IntPtr) m_hMfcViewWnd );
+		}
+
 		protected override void DestroyWindowCore ( HandleRef hwnd )
 		{
 		}
@@ -112,7 +127,7 @@ namespace AS.MfcHost
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
-		public virtual unsafe bool TranslateAcceleratorW ( ref MSG msg , ModifierKeys modifiers )
+		public virtual unsafe bool TranslateAccelerator ( ref MSG msg , ModifierKeys modifiers )
 		{
 			var b = global::Module1.fqm ( m_CUnmanageHelperEx , (uint) msg.message , msg.wParam.ToPointer () );
 			GC.KeepAlive ( this );

@@ -41,6 +41,21 @@ namespace AS.MfcHost
 			m_MfcAppAdapter.OnIdle(this, null);
 		}
 
+		/// <summary>
+		/// Creates the view of the application that MfcAssemblyName and MfcRootNamespace name, and
+		/// subscribes the main window's closing and the idle work.
+		/// </summary>
+		protected override unsafe HandleRef BuildWindowCore ( HandleRef hwndParent )
+		{
+			m_MfcAppAdapter = MfcAppAdapter.GetMfcAppAdapter ( MfcAssemblyName , MfcRootNamespace );
+			m_MfcModuleState = m_MfcAppAdapter.GetModuleState ();
+			m_CUnmanageHelper = global::Module1.CreateUnmanageHelper ( m_MfcModuleState , hwndParent.Handle , TemplatePosition , SourceDocument , CreateWndCmd , DefaultClassStyle );
+			m_hMfcViewWnd = m_CUnmanageHelper->m_hView;
+			Application.Current.MainWindow.Closing += MainWindowClosing;
+			ComponentDispatcher.ThreadIdle += ( sender , e ) => OnIdle ();
+			return new HandleRef ( this , (IntPtr) m_hMfcViewWnd );
+		}
+
 		protected override void DestroyWindowCore ( HandleRef hwnd )
 		{
 		}
@@ -167,7 +182,7 @@ namespace AS.MfcHost
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
-		public virtual unsafe bool TranslateAcceleratorW(ref MSG msg, ModifierKeys modifiers)
+		public virtual unsafe bool TranslateAccelerator(ref MSG msg, ModifierKeys modifiers)
         {
 			var result = global::Module1.fqf ( m_CUnmanageHelper , (uint) msg.message, msg.wParam.ToPointer());
 			GC.KeepAlive(this);
