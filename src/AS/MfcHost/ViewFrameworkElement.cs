@@ -26,7 +26,7 @@ namespace AS.MfcHost
 
 				// The adapter's module state is cleared only when the native detach call returns
 				// true.
-				if (global::Module1.fqd ( m_CUnmanageHelper ))
+				if (UnmanageHelper.DetachView ( m_CUnmanageHelper ))
 				{
 					MfcAppAdapter.ClearMfcAppAdapter(m_MfcAppAdapter.GetModuleState());
 				}
@@ -49,7 +49,7 @@ namespace AS.MfcHost
 		{
 			m_MfcAppAdapter = MfcAppAdapter.GetMfcAppAdapter ( MfcAssemblyName , MfcRootNamespace );
 			m_MfcModuleState = m_MfcAppAdapter.GetModuleState ();
-			m_CUnmanageHelper = global::Module1.CreateUnmanageHelper ( m_MfcModuleState , hwndParent.Handle , TemplatePosition , SourceDocument , CreateWndCmd , DefaultClassStyle );
+			m_CUnmanageHelper = UnmanageHelper.CreateUnmanageHelper ( m_MfcModuleState , hwndParent.Handle , TemplatePosition , SourceDocument , CreateWndCmd , DefaultClassStyle );
 			m_hMfcViewWnd = m_CUnmanageHelper->m_hView;
 			Application.Current.MainWindow.Closing += MainWindowClosing;
 			ComponentDispatcher.ThreadIdle += ( sender , e ) => OnIdle ();
@@ -184,7 +184,7 @@ namespace AS.MfcHost
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual unsafe bool TranslateAccelerator(ref MSG msg, ModifierKeys modifiers)
         {
-			var result = global::Module1.fqf ( m_CUnmanageHelper , (uint) msg.message, msg.wParam.ToPointer());
+			var result = UnmanageHelper.PreTranslateMessage ( m_CUnmanageHelper , (uint) msg.message, msg.wParam.ToPointer());
 			GC.KeepAlive(this);
 			return result;
         }
@@ -197,7 +197,7 @@ namespace AS.MfcHost
 		{
 			if (! this.m_IsViewDetached)
 			{
-				global::Module1.fqe ( m_CUnmanageHelper );
+				UnmanageHelper.FocusView ( m_CUnmanageHelper );
 				Application.Current.MainWindow.Activate();
 			}
 			base.OnGotFocus(e);
@@ -243,9 +243,9 @@ namespace AS.MfcHost
 		{
 			if ( !m_IsViewDetached ) {
 				m_IsViewDetached = true;
-				global::Module1.fqd ( m_CUnmanageHelper );
+				UnmanageHelper.DetachView ( m_CUnmanageHelper );
 			}
-			global::Module1.delete ( (void*) m_CUnmanageHelper , 28u );
+			UnmanageHelper.Delete ( (void*) m_CUnmanageHelper , 28u );
 			this.m_CUnmanageHelper = (CUnmanageHelper*) ( IntPtr.Zero.ToPointer () );
 			if ( m_License != null ) {
 				m_License.Dispose ();

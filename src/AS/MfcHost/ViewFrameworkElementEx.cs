@@ -30,9 +30,9 @@ namespace AS.MfcHost
 		{
 			if ( !m_IsViewDetached ) {
 				m_IsViewDetached = true;
-				global::Module1.fqk ( m_CUnmanageHelperEx );
+				UnmanageHelper.DetachViewEx ( m_CUnmanageHelperEx );
 			}
-			global::Module1.delete ( (void*) m_CUnmanageHelperEx , 32u );
+			UnmanageHelper.Delete ( (void*) m_CUnmanageHelperEx , 32u );
 			this.m_CUnmanageHelperEx = (CUnmanageHelperEx*) ( IntPtr.Zero.ToPointer () );
 			if ( m_License != null ) {
 				m_License.Dispose ();
@@ -81,7 +81,7 @@ namespace AS.MfcHost
 			{
 				m_IsViewDetached = true;
 				// The module state is cleared only when the detach call returns true.
-				if (global::Module1.fqk(m_CUnmanageHelperEx))
+				if (UnmanageHelper.DetachViewEx(m_CUnmanageHelperEx))
 				{
 					MfcAppAdapter.ClearMfcAppAdapter(m_MfcAppAdapter.GetModuleState());
 				}
@@ -102,7 +102,7 @@ namespace AS.MfcHost
 		{
 			m_MfcAppAdapter = MfcAppAdapter.GetMfcAppAdapter ( MfcAssemblyName , MfcRootNamespace );
 			m_MfcModuleState = m_MfcAppAdapter.GetModuleState ();
-			m_CUnmanageHelperEx = global::Module1.CreateUnmanageHelperEx ( m_MfcModuleState , hwndParent.Handle , TemplatePosition , SourceDocument , CreateWndCmd , 0x40000000 | 0x10000000 ); // WS_CHILD | WS_VISIBLE
+			m_CUnmanageHelperEx = UnmanageHelper.CreateUnmanageHelperEx ( m_MfcModuleState , hwndParent.Handle , TemplatePosition , SourceDocument , CreateWndCmd , 0x40000000 | 0x10000000 ); // WS_CHILD | WS_VISIBLE
 			m_hMfcViewWnd = m_CUnmanageHelperEx->m_Helper.m_hView;
 			Application.Current.MainWindow.Closing += MainWindowClosing;
 			ComponentDispatcher.ThreadIdle += ( sender , e ) => OnIdle ();
@@ -119,7 +119,7 @@ namespace AS.MfcHost
 		protected override unsafe void OnGotFocus ( RoutedEventArgs e )
 		{
 			if ( !m_IsViewDetached ) {
-				global::Module1.fql ( m_CUnmanageHelperEx );
+				UnmanageHelper.FocusViewEx ( m_CUnmanageHelperEx );
 				Application.Current.MainWindow.Activate ();
 			}
 			base.OnGotFocus ( e );
@@ -129,7 +129,7 @@ namespace AS.MfcHost
 		[return: MarshalAs(UnmanagedType.U1)]
 		public virtual unsafe bool TranslateAccelerator ( ref MSG msg , ModifierKeys modifiers )
 		{
-			var b = global::Module1.fqm ( m_CUnmanageHelperEx , (uint) msg.message , msg.wParam.ToPointer () );
+			var b = UnmanageHelper.PreTranslateMessageEx ( m_CUnmanageHelperEx , (uint) msg.message , msg.wParam.ToPointer () );
 			GC.KeepAlive ( this );
 			return b;
 		}

@@ -31,7 +31,7 @@ internal struct CUnmanageHelperEx
 /// The native calls of the elements: create a helper and its view, detach the view, give it focus,
 /// offer it keyboard messages, and free the helper.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class UnmanageHelper
 {
 	internal static CUnmanageHelper* CreateUnmanageHelper ( AFX_MODULE_STATE* moduleState , IntPtr hwndParent , int templatePosition , string sourceDocument , int createWndCmd , int style )
 	{
@@ -59,7 +59,7 @@ internal static unsafe class Module1
 	/// <summary>
 	/// Detaches the view: destroys its window and forgets it; true when a view was destroyed.
 	/// </summary>
-	internal static bool fqd ( CUnmanageHelper* helper )
+	internal static bool DetachView ( CUnmanageHelper* helper )
 	{
 		// An element that was never shown has no helper.
 		if ( helper == null || helper->m_hView == null ) {
@@ -70,26 +70,26 @@ internal static unsafe class Module1
 		return destroyed;
 	}
 
-	internal static bool fqk ( CUnmanageHelperEx* helper )
+	internal static bool DetachViewEx ( CUnmanageHelperEx* helper )
 	{
-		return fqd ( helper == null ? null : &helper->m_Helper );
+		return DetachView ( helper == null ? null : &helper->m_Helper );
 	}
 
-	internal static void fqe ( CUnmanageHelper* helper )
+	internal static void FocusView ( CUnmanageHelper* helper )
 	{
 		SetFocus ( (IntPtr) helper->m_hView );
 	}
 
-	internal static void fql ( CUnmanageHelperEx* helper )
+	internal static void FocusViewEx ( CUnmanageHelperEx* helper )
 	{
-		fqe ( &helper->m_Helper );
+		FocusView ( &helper->m_Helper );
 	}
 
 	/// <summary>
 	/// Offers a keyboard message to the application as an accelerator; false once the view is
 	/// detached.
 	/// </summary>
-	internal static bool fqf ( CUnmanageHelper* helper , uint message , void* wParam )
+	internal static bool PreTranslateMessage ( CUnmanageHelper* helper , uint message , void* wParam )
 	{
 		if ( helper->m_hView == null ) {
 			return false;
@@ -97,15 +97,15 @@ internal static unsafe class Module1
 		return MfcAppAdapter.GetMfcAppAdapter ( helper->m_pModuleState ).PreTranslateMessage ( (IntPtr) helper->m_hView , message , (IntPtr) wParam );
 	}
 
-	internal static bool fqm ( CUnmanageHelperEx* helper , uint message , void* wParam )
+	internal static bool PreTranslateMessageEx ( CUnmanageHelperEx* helper , uint message , void* wParam )
 	{
-		return fqf ( &helper->m_Helper , message , wParam );
+		return PreTranslateMessage ( &helper->m_Helper , message , wParam );
 	}
 
 	/// <summary>
 	/// Frees a helper; the size is that of a C++ sized delete and is not needed.
 	/// </summary>
-	internal static void delete ( void* p , uint size )
+	internal static void Delete ( void* p , uint size )
 	{
 		Marshal.FreeHGlobal ( (IntPtr) p );
 	}
