@@ -258,9 +258,9 @@ namespace AS.MfcHost
 		/// runs even when the release throws.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0 == true)
+			if (disposing)
 			{
 				try
 				{

@@ -45,9 +45,9 @@ namespace AS.MfcHost
 		/// Dispose afterwards.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0 == true)
+			if (disposing)
 			{
 				try
 				{
