@@ -40,9 +40,7 @@ namespace CrtImplementationDetails
 		/// key; the two key strings must stay the same.
 		/// </summary>
 		protected ModuleLoadExceptionHandlerException ( SerializationInfo info , StreamingContext context ) : base ( info , context ) {
-			Type typeRef1 = typeof ( System.Exception );
-			string localString = "NestedException";
-			NestedException = (System.Exception) info.GetValue ( localString , typeRef1 );
+			NestedException = (System.Exception) info.GetValue ( "NestedException" , typeof ( System.Exception ) );
 		}
 		public ModuleLoadExceptionHandlerException ( string message , System.Exception innerException , System.Exception nestedException ) : base ( message , innerException ) { NestedException = nestedException; }
 
@@ -56,22 +54,18 @@ namespace CrtImplementationDetails
 		/// </summary>
 		public override string ToString ()
 		{
-			string s2 = ( InnerException != null ) ? InnerException.ToString () : string.Empty;
-			string s3 = string.Empty;
-			string s1 = null;
-			if ( ( NestedException != null ) ) {
-				s3 = NestedException.ToString ();
+			string primary = ( InnerException != null ) ? InnerException.ToString () : string.Empty;
+			string nested = string.Empty;
+			if ( NestedException != null ) {
+				nested = NestedException.ToString ();
 			}
-			s1 = string.Format ( formatString , GetType () , ( Message != null ? Message : string.Empty ) , ( s2 != null ? s2 : string.Empty ) , ( s3 != null ? s3 : string.Empty ) );
-			return s1;
+			return string.Format ( formatString , GetType () , ( Message != null ? Message : string.Empty ) , ( primary != null ? primary : string.Empty ) , ( nested != null ? nested : string.Empty ) );
 		}
 		[System.Security.SecurityCritical]
 		public override void GetObjectData ( SerializationInfo info , StreamingContext context )
 		{
 			base.GetObjectData ( info , context );
-			Type typeRef1 = typeof ( System.Exception );
-			string localString = "NestedException";
-			info.AddValue ( localString , NestedException , typeRef1 );
+			info.AddValue ( "NestedException" , NestedException , typeof ( System.Exception ) );
 		}
 		private System.Exception m_NestedException;
 	}

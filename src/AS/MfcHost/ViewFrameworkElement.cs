@@ -73,9 +73,7 @@ namespace AS.MfcHost
 					FocusManager.SetFocusedElement(focusScope, this);
 				}
 			}
-			IntPtr intPtr = base.WndProc(hwnd, msg, wParam, lParam, ref handled);
-
-			return intPtr;
+			return base.WndProc(hwnd, msg, wParam, lParam, ref handled);
 		}
 
 		protected virtual int DefaultClassStyle
@@ -98,7 +96,7 @@ namespace AS.MfcHost
 		{
 			get
 			{
-				return (int)_CreateWndCmd;
+				return _CreateWndCmd;
 			}
 			set
 			{
@@ -123,7 +121,7 @@ namespace AS.MfcHost
 		{
 			get
 			{
-				return (int)_TemplatePosition;
+				return _TemplatePosition;
 			}
 			set
 			{
@@ -245,8 +243,8 @@ namespace AS.MfcHost
 				m_IsViewDetached = true;
 				UnmanageHelper.DetachView ( m_CUnmanageHelper );
 			}
-			UnmanageHelper.Delete ( (void*) m_CUnmanageHelper , 28u );
-			this.m_CUnmanageHelper = (CUnmanageHelper*) ( IntPtr.Zero.ToPointer () );
+			UnmanageHelper.Delete ( m_CUnmanageHelper , 28u );
+			this.m_CUnmanageHelper = null;
 			if ( m_License != null ) {
 				m_License.Dispose ();
 			}

@@ -32,8 +32,8 @@ namespace AS.MfcHost
 				m_IsViewDetached = true;
 				UnmanageHelper.DetachViewEx ( m_CUnmanageHelperEx );
 			}
-			UnmanageHelper.Delete ( (void*) m_CUnmanageHelperEx , 32u );
-			this.m_CUnmanageHelperEx = (CUnmanageHelperEx*) ( IntPtr.Zero.ToPointer () );
+			UnmanageHelper.Delete ( m_CUnmanageHelperEx , 32u );
+			this.m_CUnmanageHelperEx = null;
 			if ( m_License != null ) {
 				m_License.Dispose ();
 			}
@@ -148,7 +148,7 @@ namespace AS.MfcHost
 
 		public int CreateWndCmd {
 			get {
-				return (int) _CreateWndCmd;
+				return _CreateWndCmd;
 			}
 			set {
 				_CreateWndCmd = value;
@@ -166,7 +166,7 @@ namespace AS.MfcHost
 
 		public int TemplatePosition {
 			get {
-				return (int) _TemplatePosition;
+				return _TemplatePosition;
 			}
 			set {
 				_TemplatePosition = value;
