@@ -84,16 +84,15 @@ namespace CrtImplementationDetails
 		[System.Security.SecuritySafeCritical]
 		internal void AddHandler ( EventHandler handler )
 		{
-			bool Locked = false;
+			bool locked = false;
 			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions ();
 			try {
-				System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions ();
-				System.Threading.Monitor.Enter ( @lock , ref Locked );
+				System.Threading.Monitor.Enter ( @lock , ref locked );
 				System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate ( handler );
 				Push ( handler );
 			}
 			finally {
-				if ( Locked ) {
+				if ( locked ) {
 					System.Threading.Monitor.Exit ( @lock );
 				}
 			}
@@ -127,29 +126,26 @@ namespace CrtImplementationDetails
 		[System.Security.SecurityCritical]
 		private void SingletonDomainUnload ( object source , EventArgs arguments )
 		{
-			bool Locked = false;
+			bool locked = false;
 			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions ();
 			try {
-				System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions ();
-				System.Threading.Monitor.Enter ( @lock , ref Locked );
-				System.Collections.IEnumerator enumerator = null;
-				EventHandler handler = null;
-				enumerator = this.GetEnumerator ();
+				System.Threading.Monitor.Enter ( @lock , ref locked );
+				System.Collections.IEnumerator enumerator = this.GetEnumerator ();
 				try {
 					while ( enumerator.MoveNext () ) {
-						handler = (EventHandler) ( enumerator.Current );
+						EventHandler handler = (EventHandler) enumerator.Current;
 						handler.Invoke ( source , arguments );
 					}
 				}
 				finally {
-					IDisposable disposeable = enumerator as IDisposable;
-					if ( disposeable != null ) {
-						disposeable.Dispose ();
+					IDisposable disposable = enumerator as IDisposable;
+					if ( disposable != null ) {
+						disposable.Dispose ();
 					}
 				}
 			}
 			finally {
-				if ( Locked ) {
+				if ( locked ) {
 					System.Threading.Monitor.Exit ( @lock );
 				}
 			}
